@@ -16,17 +16,6 @@ using debugAction = System.Action<string>;
 using System.Xml.Linq;
 
 namespace thrts3NetworkDLL{
-	public delegate byte[] GetNetworkInitData();
-	public delegate bool OnNetworkInitRequest(int uid, byte[] param);
-	public delegate void OnNetworkInit(byte[] param);
-	public delegate void OnAddClient(int id, string ip);
-	public delegate void OnRemoveClient(int id);
-	public delegate void OnTimeoutClients(List<int> aa);
-	public delegate void OnResumeTimeout();
-	public delegate void OnConnectNetwork();
-	public delegate void OnDisconnectNetwork();
-	public delegate void OnQuitNetwork();
-
 	public class Thrts3Networking{
 		private const string LocalhostStr = "localhost";
 
@@ -851,7 +840,7 @@ namespace thrts3NetworkDLL{
 			}
 			ExecInternalCommand();
 
-			if(incPayloadFrame && !_inTimeoutWaiting ){
+			if(incPayloadFrame && !_isTimeoutWaiting ){
 				InputPayload.IncFrame();
 			}
 
@@ -1287,7 +1276,7 @@ namespace thrts3NetworkDLL{
 				param_data = GetInitData();
 			}
 
-			var data = new byte[4 + 4 + 4 + 4 + 4 + 4 + param_data.Length];
+			var data = new byte[4 + 4 + 4 + 4 + 4 + param_data.Length];
 			int ptr = 0;
 			BitConverter.GetBytes((int)GameNetworkCommandType.Init).CopyTo(data, ptr); ptr += 4;
 			BitConverter.GetBytes(SelfUid).CopyTo(data, ptr); ptr += 4;

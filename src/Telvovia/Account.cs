@@ -271,7 +271,7 @@ namespace thrts3NetworkDLL.Telvovia {
 				});
 				th.Start();
 				DateTime startAt = DateTime.Now;
-				while ( th.ThreadState == ThreadState.Running | timeout ) {
+				while ( th.IsAlive | timeout ) {
 					Thread.Sleep( 1 );
 					var period = DateTime.Now - startAt;
 					if ( period.TotalMilliseconds > 4000 | timeout ) {
@@ -361,7 +361,7 @@ namespace thrts3NetworkDLL.Telvovia {
 				});
 				th.Start();
 				DateTime startAt = DateTime.Now;
-				while ( th.ThreadState == ThreadState.Running | timeout ) {
+				while ( th.IsAlive | timeout ) {
 					Thread.Sleep( 1 );
 					var period = DateTime.Now - startAt;
 					if ( period.TotalMilliseconds > 10000 | timeout ) {
@@ -433,7 +433,7 @@ namespace thrts3NetworkDLL.Telvovia {
 				});
 				th.Start();
 				DateTime startAt = DateTime.Now;
-				while ( th.ThreadState == ThreadState.Running | timeout ) {
+				while ( th.IsAlive | timeout ) {
 					Thread.Sleep( 1 );
 					var period = DateTime.Now - startAt;
 					if ( period.TotalMilliseconds > 10000 | timeout ) {
