@@ -327,6 +327,7 @@ namespace thrts3NetworkDLL{
 				_netLogDump.Close();
 				_netLogDump = null;
 			}
+			DumpInput.Flush();
 
 			if (_isLogginReceiveWait && waitLogDS != null)
 			{
