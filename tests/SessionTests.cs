@@ -19,6 +19,7 @@ namespace tests
 		readonly Thrts3Networking net = Thrts3Networking.Instance;
 		readonly int port = FreePort();
 		readonly List<string> calls = new List<string>();
+		readonly List<byte[]> inits = new List<byte[]>();
 
 		public SessionTests()
 		{
@@ -26,7 +27,7 @@ namespace tests
 			net.GetInitRequestData = () => Utf8("request of test");
 			net.OnInitRequest = (id, data) => { calls.Add("OnInitRequest " + id + " " + Utf8(data)); return true; };
 			net.GetInitData = () => Utf8("init of test");
-			net.OnInit = data => calls.Add("OnInit " + Utf8(data));
+			net.OnInit = data => { calls.Add("OnInit " + Utf8(data)); inits.Add(data); };
 			net.OnAddClient = (id, ip) => calls.Add("OnAddClient " + id + " " + ip);
 			net.OnRemoveClient = id => calls.Add("OnRemoveClient " + id);
 			net.OnTimeoutClients = ids => calls.Add("OnTimeoutClients " + string.Join(",", ids));
@@ -60,6 +61,7 @@ namespace tests
 			int self = net.SelfUid;
 			Assert.Equal(new[] { "OnConnect", "OnInitRequest " + self + " request of test", "OnInit init of test",
 				"OnAddClient " + self + " 127.0.0.1" }, calls);
+			Assert.Equal(Utf8("init of test"), inits.Single());
 			Assert.True(net.IsHost);
 			Assert.Equal(self, net.HostUid);
 			Assert.True(net.IsListeningClients());
@@ -75,6 +77,7 @@ namespace tests
 			Assert.True(Play(() => calls.Any(c => c.StartsWith("OnAddClient"))), string.Join("\n", calls));
 			int self = net.SelfUid;
 			Assert.Equal(new[] { "OnConnect", "OnInit init of host", "OnAddClient " + self + " 127.0.0.1" }, calls);
+			Assert.Equal(Utf8("init of host"), inits.Single());
 			Assert.Equal(1, net.Delay);
 			Assert.True(net.IsConnToServer());
 			Assert.False(net.IsHost);
