@@ -81,7 +81,6 @@ namespace libNetTrans.ConnectLayer
 					w.Write(_askedId);
 					w.Write(Key);
 					Link.WriteBytes(w, AuthData);
-					Link.WriteBytes(w, ReconectionKey);
 				});
 				var r = _link.Reader;
 				if ((Msg)r.ReadByte() != Msg.Accept)

@@ -121,7 +121,6 @@ namespace libNetTrans.ConnectLayer
 				int askedId = r.ReadInt32();
 				int key = r.ReadInt32();
 				var auth = Link.ReadBytes(r);
-				Link.ReadBytes(r);
 				tcp.ReceiveTimeout = 0;
 				peer = Admit(link, askedId, key, auth);
 				while (peer != null && _running)
