@@ -1136,7 +1136,7 @@ namespace thrts3NetworkDLL{
 				_netLogDump.WriteLine (System.DateTime.Now.ToString ("HH:mm:ss:fff") + " [OnResumeTimeoutEvent()] enter.");
 			}
 
-			InputPayload.DefaultFrameNum += _timeOutFrame;
+			InputPayload.DefaultFrameNum = _timeOutFrame;
 			CalcFrame();
 			
 			_inTimeoutWaiting = false;

@@ -186,8 +186,11 @@ namespace tests
 				Thread.Sleep(20);
 			}
 			Assert.Equal(frame, InputPayload.DefaultFrameNum);
+			int resumed = -1;
+			net.OnResumeTimeout = () => resumed = InputPayload.DefaultFrameNum;
 			joiner.Signal("CONT");
-			Assert.True(Play(() => Called("OnResumeTimeout")));
+			Assert.True(Play(() => resumed >= 0));
+			Assert.Equal(frame, resumed);
 			Assert.Empty(net.GetTimeouteClientIDs());
 		}
 

@@ -150,11 +150,11 @@ namespace libNetTrans.ConnectLayer
 
 		/// <summary>
 		/// Raises the callbacks of what has arrived, in order, and moves the frames to the given queue.
-		/// Returns whether a callback was raised.
+		/// Returns whether a timeout was told and not yet resumed.
 		/// </summary>
 		internal bool Dispatch(Queue<List<byte[]>> frames)
 		{
-			bool raised = false;
+			bool timedOut = false;
 			while (State != ClientState.Stop)
 			{
 				Note note;
@@ -174,7 +174,6 @@ namespace libNetTrans.ConnectLayer
 						_clients.Remove(note.Id);
 					}
 				}
-				raised |= note.Type != Msg.Frame;
 				switch (note.Type)
 				{
 					case Msg.Frame:
@@ -191,10 +190,12 @@ namespace libNetTrans.ConnectLayer
 						break;
 					case Msg.Timeout:
 						_timeoutIds = note.Ids;
+						timedOut = true;
 						if (OnTimeoutClients != null) { OnTimeoutClients(new List<int>(note.Ids)); }
 						break;
 					case Msg.Resume:
 						_timeoutIds = new List<int>();
+						timedOut = false;
 						if (OnResumeTimeout != null) { OnResumeTimeout(); }
 						break;
 					case Msg.Quit:
@@ -207,7 +208,7 @@ namespace libNetTrans.ConnectLayer
 						break;
 				}
 			}
-			return raised;
+			return timedOut;
 		}
 
 		internal void WaitForMessage(int milliseconds)

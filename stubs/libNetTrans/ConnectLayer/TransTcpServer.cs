@@ -19,6 +19,7 @@ namespace libNetTrans.ConnectLayer
 		{
 			public Link Link;
 			public int Id;
+			// When the frames began to wait for this client: its last frame, or the last relay.
 			public DateTime LastRecv;
 			public readonly Queue<List<byte[]>> Frames = new Queue<List<byte[]>>();
 		}
@@ -305,6 +306,7 @@ namespace libNetTrans.ConnectLayer
 				foreach (var p in _peers)
 				{
 					frame.AddRange(p.Frames.Dequeue());
+					p.LastRecv = DateTime.Now;
 				}
 				Broadcast(Msg.Frame, w => Link.WriteFrame(w, frame));
 			}

@@ -42,7 +42,7 @@ namespace libNetTrans.PackingLayer
 
 		/// <summary>
 		/// Sends this client's frame and takes the next frame; with isRecvWait it waits for one when this client
-		/// is Delay frames ahead, until a callback is raised. False once the link is down.
+		/// is Delay frames ahead, until a timeout is told to it. False once the link is down.
 		/// </summary>
 		public bool Update(bool isRecvWait)
 		{
@@ -57,10 +57,10 @@ namespace libNetTrans.PackingLayer
 				_sent++;
 			}
 			_received = new List<byte[]>();
-			bool raised = false;
+			bool timedOut = false;
 			while (true)
 			{
-				raised |= _client.Dispatch(_frames);
+				timedOut |= _client.Dispatch(_frames);
 				if (_client.State == ClientState.Stop)
 				{
 					return false;
@@ -71,7 +71,7 @@ namespace libNetTrans.PackingLayer
 					_taken++;
 					return true;
 				}
-				if (!isRecvWait || raised || _sent - _taken <= _client.Delay)
+				if (!isRecvWait || timedOut || _sent - _taken <= _client.Delay)
 				{
 					return true;
 				}
