@@ -1,10 +1,12 @@
 // The library's one short example: hosts or joins a lockstep session as the game does, and plays a few frames
 // of chat inputs. With SERVER (the stand-in's http://127.0.0.1:N) it also signs up and uses the lobby.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
+using System.Xml.Linq;
 using thrts3NetworkDLL;
 using thrts3NetworkDLL.Network;
 using thrts3NetworkDLL.Telvovia;
@@ -37,7 +39,14 @@ static class Program
 			Console.WriteLine("account: " + account.GetAccountInfo());
 			if (!isHost)
 			{
-				Console.WriteLine("lounge: " + match.GetLoungeXml());
+				var lounges = match.GetLoungeXml();
+				Console.WriteLine("lounge: " + lounges);
+				// A relay takes only its key: the joiner takes it from the room on that port.
+				var room = XElement.Parse(lounges).Elements("lounge").LastOrDefault(l => (int)l.Element("port") == port);
+				if (room != null)
+				{
+					Thrts3Networking.Instance.ConnectKey = (int)room.Element("key");
+				}
 			}
 		}
 
@@ -55,13 +64,14 @@ static class Program
 		net.OnAddClient = (id, ip) =>
 		{
 			Console.WriteLine("OnAddClient " + id + " " + ip);
-			playing |= !isHost || id != net.SelfUid;
+			playing |= isHost != (id == net.SelfUid);
 		};
 		net.OnRemoveClient = id => Console.WriteLine("OnRemoveClient " + id);
 		net.OnTimeoutClients = ids => Console.WriteLine("OnTimeoutClients " + string.Join(",", ids));
 		net.OnResumeTimeout = () => Console.WriteLine("OnResumeTimeout");
 		net.OnQuit = () => Console.WriteLine("OnQuit");
 		net.OnDisconnect = () => Console.WriteLine("OnDisconnect");
+		net.MaxClient = 4;
 
 		if (!net.Start(port, host, isHost))
 		{
@@ -89,7 +99,7 @@ static class Program
 			{
 				break;
 			}
-			var inputs = net.GetReceivedParam().Inputs;
+			var inputs = playing ? net.GetReceivedParam().Inputs : new List<InputPayload>();
 			if (inputs.Any())
 			{
 				Console.WriteLine("frame " + InputPayload.DefaultFrameNum + ":");

@@ -99,6 +99,15 @@ namespace tests
 		}
 
 		[Fact]
+		public void UnknownAccountIsNotSignedIn()
+		{
+			core.SetSerial("ZZZZ-ZZZZ-ZZZZ-ZZZZ");
+			Assert.Null(account.GetAccountInfo());
+			Assert.False(core.IsAuthed());
+			Assert.Equal(0, Thrts3Networking.Instance.SelfUid);
+		}
+
+		[Fact]
 		public void RenamesUpTo32Bytes()
 		{
 			var serial = SignUp("old name");

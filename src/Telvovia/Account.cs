@@ -260,6 +260,7 @@ namespace thrts3NetworkDLL.Telvovia {
 
 						var res = wc.UploadData(url, Encoding.UTF8.GetBytes(data));
 						resText = Encoding.UTF8.GetString(res);
+						flag = ! resText.StartsWith( errorHeader );
 					} catch ( Exception e ) {
 						resText = unknownError + Environment.NewLine + e.Message + ";" + Environment.NewLine +
 							e.Source + ";" + Environment.NewLine +

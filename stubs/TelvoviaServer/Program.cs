@@ -1,6 +1,5 @@
 // Plain stand-in for the game's account server and match server: serves both on 127.0.0.1:PORT until stopped.
 using System;
-using System.Threading;
 
 namespace TelvoviaServer
 {
@@ -16,9 +15,10 @@ namespace TelvoviaServer
 			}
 			// The exchanger's relays listen where the stand-in does.
 			Environment.SetEnvironmentVariable("NETTRANS_LISTEN_ADDRESS", "127.0.0.1");
-			new StandInServer().Start(port);
+			var server = new StandInServer();
+			server.Start(port);
 			Console.WriteLine("stand-in account and match server on 127.0.0.1:" + port + " (proxy http://127.0.0.1:" + port + ")");
-			Thread.Sleep(Timeout.Infinite);
+			server.WaitForShutdown();
 			return 0;
 		}
 	}

@@ -64,6 +64,13 @@ namespace TelvoviaServer
 			_app.StartAsync().GetAwaiter().GetResult();
 		}
 
+		// Blocks until the host is told to stop (Ctrl+C or SIGTERM), then stops.
+		public void WaitForShutdown()
+		{
+			_app.Lifetime.ApplicationStopping.WaitHandle.WaitOne();
+			Stop();
+		}
+
 		public void Stop()
 		{
 			_app.StopAsync().GetAwaiter().GetResult();
