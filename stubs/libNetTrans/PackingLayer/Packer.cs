@@ -57,10 +57,9 @@ namespace libNetTrans.PackingLayer
 				_sent++;
 			}
 			_received = new List<byte[]>();
-			bool timedOut = false;
 			while (true)
 			{
-				timedOut |= _client.Dispatch(_frames);
+				bool timedOut = _client.Dispatch(_frames);
 				if (_client.State == ClientState.Stop)
 				{
 					return false;
