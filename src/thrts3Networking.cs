@@ -402,6 +402,7 @@ namespace thrts3NetworkDLL{
 			StreamReader reader = new StreamReader("netConfig.txt");
 
 			string t = reader.ReadLine();
+			reader.Close();
 
 			if (!string.IsNullOrEmpty(t))
 			{
@@ -420,8 +421,6 @@ namespace thrts3NetworkDLL{
 					if(!int.TryParse(t, out Port)){ throw new Exception();}
 				}
 			}
-
-			reader.Close();
 
 			return ((IsHost && Port != 0 ) || (!IsHost && Hostname != string.Empty && Port != 0 ));
 		}
@@ -565,11 +564,13 @@ namespace thrts3NetworkDLL{
 					if (!transClient.Start())
 					{
 						_errStr = "ホストへの接続に失敗しました";
+						StopIfHost();
 						return false;
 					}
 					_netPacker = new Packer (transClient);
 				}catch(Exception e){
 					transClient.Stop();
+					StopIfHost();
 
 					_errStr = "ホストへの接続に失敗しました" + Environment.NewLine + e.StackTrace;
 					return false;
@@ -1566,6 +1567,7 @@ namespace thrts3NetworkDLL{
 			var id = string.Empty;
 			id = id + "_" + match_id + "_" + SelfUid.ToString ("X4");
 			
+			if (waitLogDS != null){ waitLogDS.Close(); }
 			waitLogDS = new DebugDumpStreamWriter (@"WaitReceives" + id + ".log");
 
 			try
@@ -1624,7 +1626,7 @@ namespace thrts3NetworkDLL{
 		public string GetClientAsString(){
 			var sb = string.Empty;
 			int num = 0;
-			var client = _netPacker.Transporter as TransTcpClient;
+			var client = _netPacker?.Transporter as TransTcpClient;
 			if(client != null){
 				foreach(var c in client.GetLinkedClientsToString()){
 					sb += "Client" + (num++).ToString("D02") + " : \t";

@@ -29,6 +29,10 @@ namespace tests
 			var appended = new InputParameter();
 			Assert.Equal(4, appended.AppendInputsBySerializedParam(param.Serialize()));
 			Assert.Equal(param.Inputs.Select(p => p.Serialize()), appended.Inputs.Select(p => p.Serialize()));
+
+			var later = new HashInputPayload();
+			later.Hashes.Add(12, 34);
+			Assert.Equal(later.Hashes, ((HashInputPayload)InputPayload.Deserialize(later.Serialize(), 0)).Hashes);
 		}
 
 		[Fact]

@@ -27,12 +27,12 @@ namespace thrts3NetworkDLL.Network
 		}
 
 		/// <summary>
-		/// AppData is only sized when the constructor received hashes; changing Hashes afterwards
-		/// without resizing AppData makes the copy below overrun.
+		/// AppData is sized to the current Hashes, so hashes added after the constructor are kept.
 		/// </summary>
 		public override byte[] Serialize()
 		{
 			int curr = 0;
+			AppData = new Byte [ 4 + ( 4 + 4 ) * Hashes.Count () ];
 
 			BitConverter.GetBytes ( Hashes.Count () ).CopyTo ( AppData, curr ); curr += 4;
 			foreach ( var h in Hashes )
