@@ -154,7 +154,7 @@ namespace thrts3NetworkDLL{
 					int _uid = 0;
 					
 					if (Core.Instance.IsAuthed()){
-						var info = Account.Instance.AccountInfo.Element("id");
+						var info = Account.Instance.AccountInfo?.Element("id");
 						_uid = (info != null ? int.Parse(info.Value) : 0);
 					}
 					
@@ -552,7 +552,7 @@ namespace thrts3NetworkDLL{
 
 				int _uid = 0;
 				if (Core.Instance.IsAuthed()){
-					XElement userId = Account.Instance.AccountInfo.Element("id");
+					XElement userId = Account.Instance.AccountInfo?.Element("id");
 					_uid = (userId != null ? int.Parse(userId.Value) : 0);
 				}
 				transClient.SetId(_uid);

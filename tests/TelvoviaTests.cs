@@ -53,6 +53,14 @@ namespace tests
 			return serial;
 		}
 
+		// The server is out of reach for one account info fetch, which leaves no account info.
+		void AccountInfoFetchFails()
+		{
+			WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + FreePort());
+			Assert.Null(account.GetAccountInfo());
+			WebRequest.DefaultWebProxy = new WebProxy(url);
+		}
+
 		StandInServer.Room Register()
 		{
 			Assert.True(match.RegisterMatch(7000, 0x1234, "room of the test", "mission of the test", "pass", 2, true));
@@ -88,7 +96,7 @@ namespace tests
 		[Fact]
 		public void ReadsTheAccount()
 		{
-			SignUp("reader");
+			var serial = SignUp("reader");
 			var info = account.GetAccountInfo();
 			Assert.Equal("reader", info.Element("name").Value);
 			Assert.Equal(new[] { "name", "id", "num_match", "num_win", "rank", "rate", "note" }, info.Elements().Select(e => e.Name.LocalName));
@@ -96,6 +104,10 @@ namespace tests
 			Assert.True(id >= 1000000);
 			Assert.True(core.IsAuthed());
 			Assert.Equal(id, Thrts3Networking.Instance.SelfUid);
+
+			AccountInfoFetchFails();
+			Assert.True(account.ActivateAccount("reader", serial));
+			Assert.Equal(0, Thrts3Networking.Instance.SelfUid);
 		}
 
 		[Fact]
@@ -115,6 +127,8 @@ namespace tests
 			Assert.Equal("new name", server.Accounts[core.GetHash_b64(serial)].Name);
 			Assert.Equal("new name", account.SetName(new string('x', 33)));
 			Assert.Equal("Arg. too long", account.Error);
+			AccountInfoFetchFails();
+			Assert.Equal("later name", account.SetName("later name"));
 		}
 
 		[Fact]
@@ -127,6 +141,9 @@ namespace tests
 			Assert.True(account.SetAccountSituation("in the lobby"));
 			Assert.Equal("in the lobby", server.Accounts[core.GetHash_b64(serial)].Situation);
 			Assert.False(account.SetAccountSituation(""));
+			AccountInfoFetchFails();
+			Assert.True(account.SetAccountNote("a later note"));
+			Assert.Equal("a later note", server.Accounts[core.GetHash_b64(serial)].Note);
 		}
 
 		[Fact]
@@ -208,6 +225,8 @@ namespace tests
 			Assert.Equal("an error", Encoding.UTF8.GetString(server.ErrorLogs[room.Id + "_error.log"]));
 			Assert.True(match.uploadErr("dump", new byte[] { 9 }));
 			Assert.Equal(new byte[] { 9 }, server.ErrorLogs["dump"]);
+			WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + FreePort());
+			Assert.False(match.UploadReplay(new byte[] { 4 }));
 		}
 
 		[Fact]

@@ -56,6 +56,7 @@ namespace thrts3NetworkDLL.Telvovia {
 		private string packString_D3( string str, int bytes = -1 ) {
 			var arr = utf8Encoding.GetBytes( str );
 			int err_bit = ( bytes > 0 && arr.Length > bytes ) ? bytes : arr.Length;
+			while ( err_bit < arr.Length && ( arr[err_bit] & 0xC0 ) == 0x80 ) { err_bit--; }
 			return err_bit.ToString( "D3" ) + utf8Encoding.GetString( arr , 0 , err_bit );
 		}
 
@@ -154,7 +155,7 @@ namespace thrts3NetworkDLL.Telvovia {
 
 
 				if ( Regex.Match( resText , "(S|s)uccess").Success ) {
-					this.AccountInfo.Element("name").SetValue(str);
+					this.AccountInfo?.Element("name").SetValue(str);
 					core.SetNick(str);
 				} else {
 					this.Error = resText;
@@ -311,7 +312,6 @@ namespace thrts3NetworkDLL.Telvovia {
 		}
 
 		public bool SetAccountNote( string note = null ) {
-			WebClient wc = new WebClient();
 			string url = "http://accounts.example/php/account/set_account_note.php";
 
 			if ( ! core.HasSerial() ) {
@@ -336,6 +336,7 @@ namespace thrts3NetworkDLL.Telvovia {
 				return false;
 			}
 
+			WebClient wc = new WebClient();
 			string resText = string.Empty;
 			bool flag = false;
 
@@ -379,13 +380,12 @@ namespace thrts3NetworkDLL.Telvovia {
 				wc.Dispose();
 			}
 			if ( flag ) {
-				AccountInfo.SetElementValue( "note", note );
+				AccountInfo?.SetElementValue( "note", note );
 			}
 			return flag;
 		}
 
 		public bool SetAccountSituation( string situation ) {
-			WebClient wc = new WebClient();
 			string url = "http://accounts.example/php/account/set_account_situation.php";
 
 			if ( ! core.HasSerial() ) {
@@ -411,6 +411,7 @@ namespace thrts3NetworkDLL.Telvovia {
 				return false;
 			}
 				
+			WebClient wc = new WebClient();
 			string resText = string.Empty;
 			bool flag = false;
 			try {

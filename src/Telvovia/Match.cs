@@ -234,6 +234,7 @@ namespace thrts3NetworkDLL.Telvovia
                 }
                 catch (Exception)
                 {
+                    return false;
                 }
 
                 return true;
@@ -283,6 +284,7 @@ namespace thrts3NetworkDLL.Telvovia
                 }
                 catch (Exception)
                 {
+                    return false;
                 }
 
                 return true;
@@ -451,6 +453,10 @@ namespace thrts3NetworkDLL.Telvovia
                         if (resMatchID != MatchID)
                         {
                             isSuccess = JoinMatch(resMatchID);
+                        }
+                        else
+                        {
+                            isSuccess = true;
                         }
                     }
                 }
