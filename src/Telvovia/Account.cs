@@ -48,16 +48,15 @@ namespace thrts3NetworkDLL.Telvovia {
 
 		private string packString_D2( string str, int bytes = -1 ) {
 			var arr = utf8Encoding.GetBytes( str );
-			int err_bit = ( bytes > 0 && arr.Length > bytes ) ? bytes : arr.Length;
-			string err = err_bit.ToString( "D2" ) + utf8Encoding.GetString( arr, 0, err_bit );
-			return err;
+			int len = ( bytes > 0 && arr.Length > bytes ) ? bytes : arr.Length;
+			return len.ToString( "D2" ) + utf8Encoding.GetString( arr, 0, len );
 		}
 
 		private string packString_D3( string str, int bytes = -1 ) {
 			var arr = utf8Encoding.GetBytes( str );
-			int err_bit = ( bytes > 0 && arr.Length > bytes ) ? bytes : arr.Length;
-			while ( err_bit < arr.Length && ( arr[err_bit] & 0xC0 ) == 0x80 ) { err_bit--; }
-			return err_bit.ToString( "D3" ) + utf8Encoding.GetString( arr , 0 , err_bit );
+			int len = ( bytes > 0 && arr.Length > bytes ) ? bytes : arr.Length;
+			while ( len < arr.Length && ( arr[len] & 0xC0 ) == 0x80 ) { len--; }
+			return len.ToString( "D3" ) + utf8Encoding.GetString( arr , 0 , len );
 		}
 
 
@@ -299,7 +298,7 @@ namespace thrts3NetworkDLL.Telvovia {
 			} finally {
 				wc.Dispose();
 			}
-			if ( resText.StartsWith( "ERROR : " ) ) {
+			if ( resText.StartsWith( errorHeader ) ) {
 				return null;
 			}
 			try {
