@@ -151,14 +151,14 @@ namespace thrts3NetworkDLL{
 			get{
 				if (_netPacker == null)
 				{// そもそも未接続↓
-					int _uid = 0;
+					int uid = 0;
 					
 					if (Core.Instance.IsAuthed()){
 						var info = Account.Instance.AccountInfo?.Element("id");
-						_uid = (info != null ? int.Parse(info.Value) : 0);
+						uid = (info != null ? int.Parse(info.Value) : 0);
 					}
 					
-					return _uid;
+					return uid;
 				}
 				
 				return _netPacker.GetSelfClientId();
@@ -532,8 +532,8 @@ namespace thrts3NetworkDLL{
 			{
 				if (!IsHost && _netPacker != null && _netPacker.Transporter != null)
 				{
-					var clicli = _netPacker.Transporter as TransTcpClient;
-					if (clicli != null && clicli.State != ClientState.Stop)
+					var client = _netPacker.Transporter as TransTcpClient;
+					if (client != null && client.State != ClientState.Stop)
 					{
 						_errStr = "クライアントが既に接続中です。 (" + Hostname + ":" + Port + ")";
 						return false;
@@ -550,12 +550,12 @@ namespace thrts3NetworkDLL{
 				transClient.OnQuitServer = OnQuitServerEvent;
 				transClient.Delay = _delay;
 
-				int _uid = 0;
+				int uid = 0;
 				if (Core.Instance.IsAuthed()){
 					XElement userId = Account.Instance.AccountInfo?.Element("id");
-					_uid = (userId != null ? int.Parse(userId.Value) : 0);
+					uid = (userId != null ? int.Parse(userId.Value) : 0);
 				}
-				transClient.SetId(_uid);
+				transClient.SetId(uid);
 				transClient.Key = ConnectKey;
 				transClient.AuthData = AuthKey;
 				transClient.ReconectionKey = reconKey;
@@ -747,12 +747,12 @@ namespace thrts3NetworkDLL{
 				_netLogDump.WriteLine (System.DateTime.Now.ToString ("HH:mm:ss:fff") + " [Recv()] call netPacker.Update.");
 			}
 
-			DateTime _updBefore = DateTime.Now;
+			DateTime updateBefore = DateTime.Now;
 			CollectSpentTime.StartNetworkWait();
 			var ret = (_netPacker != null && _netPacker.Update(isRecvWait));
 			CollectSpentTime.EndNetworkWait();
 
-			DateTime _update = DateTime.Now;
+			DateTime updateAfter = DateTime.Now;
 
 			// 失敗時は次のupdateを行わない
 			if ( !ret ){
@@ -859,7 +859,7 @@ namespace thrts3NetworkDLL{
 						_netLogDump.WriteLine("[ComputeTime and Rtt] : " + kv.Key + " = ( " + ct + " , " + kv.Value + " )");
 					}
 					var now = DateTime.Now;
-					_netLogDump.WriteLine("[Packer.Update()] : " + now.ToString ("HH:mm:ss:fff") + "( " + (_update - _updBefore).TotalMilliseconds + " )");
+					_netLogDump.WriteLine("[Packer.Update()] : " + now.ToString ("HH:mm:ss:fff") + "( " + (updateAfter - updateBefore).TotalMilliseconds + " )");
 					_netLogDump.WriteLine("[thrts3Networking.Update()] : " + now.ToString ("HH:mm:ss:fff") + "( " + (now - netBeforeDate).TotalMilliseconds + " )");
 				}catch(Exception){
 				}
@@ -1354,28 +1354,28 @@ namespace thrts3NetworkDLL{
 					if ( Enum.IsDefined(typeof(GameNetworkCommandType), id) )
 					{
 						knownCommand.AppendInput(cmdPayload);
-						var cmdPayload0 = cmdPayload as CommandInputPayload;
+						var command = cmdPayload as CommandInputPayload;
 						p += 4;
 
 						switch(id){
 							case GameNetworkCommandType.InitRequest:
-								ExecInitRequestCommand(id, cmdPayload0, ref data, ref p);
+								ExecInitRequestCommand(id, command, ref data, ref p);
 								break;
 							
 							case GameNetworkCommandType.Init:
-								ExecInitCommand(id, cmdPayload0, ref data, ref p);
+								ExecInitCommand(id, command, ref data, ref p);
 								break;
 						
 							case GameNetworkCommandType.BeInitialized:
-								ExecBeInitializedCommand(id, cmdPayload0, ref data, ref p);
+								ExecBeInitializedCommand(id, command, ref data, ref p);
 								break;
 						
 							case GameNetworkCommandType.ForceSync:
-								ExecForceSyncCommand(id, cmdPayload0, ref data, ref p);
+								ExecForceSyncCommand(id, command, ref data, ref p);
 								break;
 
 							case GameNetworkCommandType.NoticeCompTime:
-								ExecNoticeComputationTimeCommand(id, cmdPayload0, ref data, ref p);
+								ExecNoticeComputationTimeCommand(id, command, ref data, ref p);
 								break;
 						default:
 							break;
@@ -1605,36 +1605,36 @@ namespace thrts3NetworkDLL{
 			if (waitLogDS == null){return;}
 			waitLogDS.Write (DateTime.Now.ToString());
 			waitLogDS.Write("[ Frame : " + _frame.ToString("D5") + " ]");
-			string ueStr = string.Empty;
+			string separator = string.Empty;
 
 			var len = 64;
 			if (str != null)
 			{
 				if(len < str.Length){ len = str.Length + 4; }
-				for( var r = (len - str.Length - 2) / 2; ueStr.Length < r ; ueStr += "-"){}
-				ueStr += " ";
-				ueStr += str;
-				ueStr += " ";
+				for( var r = (len - str.Length - 2) / 2; separator.Length < r ; separator += "-"){}
+				separator += " ";
+				separator += str;
+				separator += " ";
 			}
 
-			while(ueStr.Length < len){
-				ueStr += "-";
+			while(separator.Length < len){
+				separator += "-";
 			}
-			waitLogDS.WriteLine(ueStr);
+			waitLogDS.WriteLine(separator);
 		}
 
 		public string GetClientAsString(){
-			var sb = string.Empty;
+			var text = string.Empty;
 			int num = 0;
 			var client = _netPacker?.Transporter as TransTcpClient;
 			if(client != null){
 				foreach(var c in client.GetLinkedClientsToString()){
-					sb += "Client" + (num++).ToString("D02") + " : \t";
-					sb += c + Environment.NewLine;
+					text += "Client" + (num++).ToString("D02") + " : \t";
+					text += c + Environment.NewLine;
 				}
 			}
 
-			return sb;
+			return text;
 		}
 
 		public Dictionary<int, long> GetClients()
