@@ -41,7 +41,7 @@ namespace thrts3NetworkDLL{
 
 		private bool _isLoggingGamenetwork = false;
 
-		private bool _isLogginReceiveWait = false;
+		private bool _isLoggingReceiveWait = false;
 
 		private int _timeOutFrame = -1;
 		private bool _isTimeoutWaiting = false;
@@ -97,7 +97,7 @@ namespace thrts3NetworkDLL{
 				{
 					WaitFrameCount = 0;
 					
-					if (_isLogginReceiveWait){
+					if (_isLoggingReceiveWait){
 						WriteLogSeparater("Battle Start");
 					}
 				}
@@ -329,7 +329,7 @@ namespace thrts3NetworkDLL{
 			}
 			DumpInput.Flush();
 
-			if (_isLogginReceiveWait && waitLogDS != null)
+			if (_isLoggingReceiveWait && waitLogDS != null)
 			{
 				waitLogDS.Close();
 				waitLogDS = null;
@@ -348,7 +348,7 @@ namespace thrts3NetworkDLL{
 				_netLogDump = null;
 			}
 
-			if (_isLogginReceiveWait && waitLogDS != null)
+			if (_isLoggingReceiveWait && waitLogDS != null)
 			{
 				waitLogDS.Close();
 				waitLogDS = null;
@@ -587,11 +587,11 @@ namespace thrts3NetworkDLL{
 		// 通信ログの初期化。通信設定のOnInitRequestなどに設定するとバトルごとに違うログになる。
 		public void InitLogFile(int matchId)
 		{
-			_isLogginReceiveWait = LogReceiveWait;
+			_isLoggingReceiveWait = LogReceiveWait;
 			_isLoggingGamenetwork = LogGamenetwork;
 
 			// 通信待ち時間のロギングを行う場合ログを準備する
-			if ( _isLogginReceiveWait)
+			if ( _isLoggingReceiveWait)
 			{
 				InitWaitLog(matchId);
 			}
@@ -769,7 +769,7 @@ namespace thrts3NetworkDLL{
 				
 				WasReceiveWaited = true;
 				WaitFrameCount++;
-				if (_isLogginReceiveWait)
+				if (_isLoggingReceiveWait)
 				{
 					WriteWaitLog(netBeforeDate,interval);
 				}			
@@ -1506,7 +1506,7 @@ namespace thrts3NetworkDLL{
 			
 			System.Threading.Thread.Sleep ((int)(Delay * Fps));
 
-			if (_isLogginReceiveWait)
+			if (_isLoggingReceiveWait)
 			{
 				WriteLogSeparater("Force Resync");
 			}
