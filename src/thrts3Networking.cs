@@ -1504,7 +1504,7 @@ namespace thrts3NetworkDLL{
 			
 			if(HostUid != origin){ return false; }
 			
-			System.Threading.Thread.Sleep ((int)(Delay * Fps));
+			System.Threading.Thread.Sleep (Delay * Fps);
 
 			if (_isLoggingReceiveWait)
 			{
@@ -1597,7 +1597,7 @@ namespace thrts3NetworkDLL{
 			if (waitLogDS == null){return;}
 			waitLogDS.Write (DateTime.Now.ToString());
 			waitLogDS.Write("[ Frame : " + _frame.ToString("D5") + " ]");
-			waitLogDS.Write (nowDate.ToString ("HH:mm:ss:fff") + "( " + dt.TotalMilliseconds.ToString ("###0.0").PadLeft(6) + " ) , " + ( (double)( WaitFrameCount * 100.0) / ( _frame + 1.0) ).ToString ("##0.00").PadLeft(7) + "% frames waited.");
+			waitLogDS.Write (nowDate.ToString ("HH:mm:ss:fff") + "( " + dt.TotalMilliseconds.ToString ("###0.0").PadLeft(6) + " ) , " + ( WaitFrameCount * 100.0 / ( _frame + 1.0) ).ToString ("##0.00").PadLeft(7) + "% frames waited.");
 			waitLogDS.WriteLine();
 		}
 
