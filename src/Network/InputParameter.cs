@@ -23,9 +23,9 @@ namespace thrts3NetworkDLL.Network
 
 		private readonly List <byte> _buf = new List <byte>();
 
-		public InputParameter( int flame )
+		public InputParameter( int frame )
 		{
-			FrameNum = flame;
+			FrameNum = frame;
 			Inputs = new List <InputPayload>();
 		}
 
