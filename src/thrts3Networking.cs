@@ -22,7 +22,6 @@ namespace thrts3NetworkDLL{
 		public const int UpdateInterval = 1;
 
 		private static Thrts3Networking _instance = new Thrts3Networking();
-		private bool _inTimeoutWaiting = false;
 
 
 
@@ -1140,8 +1139,6 @@ namespace thrts3NetworkDLL{
 			InputPayload.DefaultFrameNum = _timeOutFrame;
 			CalcFrame();
 			
-			_inTimeoutWaiting = false;
-			
 			if (OnResumeTimeout != null)
 			{
 				if (_isLoggingGamenetwork && _netLogDump != null)
@@ -1398,7 +1395,6 @@ namespace thrts3NetworkDLL{
 			
 			var ret = true;
 			
-			var selfUid = SelfUid;
 			if (data.Length - pos < 4 + 4)
 			{
 				return false;
